@@ -208,7 +208,7 @@ internal sealed class Agent
             req.Content = Json(new { code = code.Trim(), machine = Environment.MachineName });
             using var resp = _http.SendAsync(req).GetAwaiter().GetResult();
             if (resp.StatusCode == System.Net.HttpStatusCode.NotFound) return "That code is wrong or has expired. Create a new code in the web and try again.";
-            if (resp.StatusCode == System.Net.HttpStatusCode.TooManyRequests) return "Too many wrong codes from this computer. Try again in 15 minutes.";
+            if (resp.StatusCode == (System.Net.HttpStatusCode)429) return "Too many wrong codes from this computer. Try again in 15 minutes.";
             if (!resp.IsSuccessStatusCode) return "The server answered HTTP " + (int)resp.StatusCode + ". Check the server address.";
             var doc = JsonDocument.Parse(resp.Content.ReadAsStringAsync().GetAwaiter().GetResult()).RootElement;
             _cfg.ServerUrl = server;

@@ -20,7 +20,9 @@ internal sealed class QbSession : IDisposable
     public void Connect()
     {
         Dispose();
-        var t = Type.GetTypeFromProgID("QBXMLRP2.RequestProcessor", throwOnError: false)
+        var t = (string.IsNullOrWhiteSpace(_cfg.RequestProcessor)
+                    ? Type.GetTypeFromProgID("QBXMLRP2.RequestProcessor", throwOnError: false)
+                    : Type.GetType(_cfg.RequestProcessor, throwOnError: false))
                 ?? throw new InvalidOperationException("QuickBooks Desktop is not installed on this computer (QuickBooks SDK not found).");
         _rp = Activator.CreateInstance(t);
         dynamic rp = _rp!;
