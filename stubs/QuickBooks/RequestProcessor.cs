@@ -39,7 +39,7 @@ public sealed class RequestProcessor
     private static XElement Answer(XElement company, XElement rq)
     {
         var name = rq.Name.LocalName;
-        var rs = new XElement((name.EndsWith("Rq") ? name.Substring(0, name.Length - 2) : name) + "Rs", new XAttribute("requestID", (string?)rq.Attribute("requestID") ?? ""));
+        var rs = new XElement((Noun(name, "Rq") ?? name) + "Rs", new XAttribute("requestID", (string?)rq.Attribute("requestID") ?? ""));
         string? noun;
         if (name == "HostQueryRq")
             rs.Add(new XElement("HostRet", new XElement("ProductName", "QuickBooks stand-in"), new XElement("MajorVersion", 1), new XElement("MinorVersion", 0)));
