@@ -190,7 +190,7 @@ internal sealed class Agent
 
         var doc = new XDocument(
             new XDeclaration("1.0", "utf-8", null),
-            new XProcessingInstruction("qbxml", "version=\"16.0\""),
+            new XProcessingInstruction("qbxml", "version=\"" + QbXmlVersion + "\""),
             new XElement("QBXML", new XElement("QBXMLMsgsRq", new XAttribute("onError", "stopOnError"), rq)));
         return _qb.Process(doc.Declaration + Environment.NewLine + doc.ToString(SaveOptions.DisableFormatting));
     }
