@@ -243,8 +243,7 @@ internal sealed class Agent
 
     public static string Describe(Exception ex)
     {
-        var com = ex as System.Runtime.InteropServices.COMException;
-        return (com != null ? "0x" + com.HResult.ToString("X8") + " " : "") +
+        return (ex is System.Runtime.InteropServices.COMException ? "0x" + ex.HResult.ToString("X8") + " " : "") +
                ((ex.InnerException != null && ex is HttpRequestException) ? ex.InnerException.Message : ex.Message).Trim();
     }
 
